@@ -877,7 +877,7 @@ namespace IPADLib
 		};
 
 		// All the commands that the IPAD host can ask the IPAD to do
-		protected enum frep : byte
+		protected internal enum frep : byte
 		{
 			msgack = 0x01,
 			endsession = 0x02,
@@ -901,6 +901,96 @@ namespace IPADLib
 			getEMVdata = 0xa3,
 			requestPowerUpDownicc = 0xa6,
 			sendgeticcapdu = 0xa7,
+		};
+
+		// The values below are the device codes as assumed here: the device's manual is not at
+		// hand. Where IPAD sends a number itself, the member uses that number.
+
+		// Tones, numbered as in the table of RequestSig's comment
+		public enum Buzzer : byte
+		{
+			OneShortBuzz = 0,
+			TwoShortBuzzes = 1,
+			ThreeShortBuzzes = 2,
+			FourShortBuzzes = 3,
+			FiveShortBuzzes = 4,
+			Warble = 5,
+			LongLowTone = 6,
+			LongHighTone = 7,
+		};
+
+		// Messages shown while the PIN is entered
+		public enum PinMsg : byte
+		{
+			EnterPIN = 0x00,
+			EnterPINAmount = 0x01,
+			ReenterPIN = 0x02,
+		};
+
+		// Messages shown while a card is swiped
+		public enum CardMsg : byte
+		{
+			SwipeCard = 0x00,
+			SwipeCardAgain = 0x01,
+		};
+
+		// Prompts that GetResponse shows; SelectCreditDebit sends 0, ConfirmAmount sends 1
+		public enum ResponseMsg : byte
+		{
+			CreditDebit = 0x00,
+			AmountOK = 0x01,
+		};
+
+		// Keys enabled for a prompt; SelectCreditDebit enables Left and Right (5), ConfirmAmount
+		// Middle and Right (6). The key pressed comes back as its value here.
+		[Flags]
+		public enum KeyMask : byte
+		{
+			Left = 0x01,
+			Middle = 0x02,
+			Right = 0x04,
+			Enter = 0x08,
+		};
+
+		// Messages that Display shows
+		public enum DisplayMsg : byte
+		{
+			Approved = 0x00,
+			Declined = 0x01,
+			ThankYou = 0x02,
+		};
+
+		// Amount types; SendAmount sends Credit and Debit as 0x67 and 0x68, the others as is
+		public enum AmountType : byte
+		{
+			Purchase = 0x00,
+			Credit = 0x01,
+			Debit = 0x02,
+			Cashback = 0x09,
+		};
+
+		// Method types of report 34 for chip data, and the types of data blocks (report 41)
+		public enum DataType : byte
+		{
+			SignatureCapture = 0x01,
+			EMVPowerUP = 0x02,
+			EMVSendGetAPDU = 0x03,
+			GetEMVData_AutoActivated = 0x10,
+			GetEMVData_CardActivated = 0x11,
+		};
+
+		// Steps of a data block (report 41, byte 2); any other value is a data packet
+		public enum Method : byte
+		{
+			Open = 0x01,
+			Close = 0x02,
+		};
+
+		// Kinds of transfer in report 42, byte 2
+		public enum UpdateDeviceMsg : byte
+		{
+			USBDownload = 0x01,
+			BackDoorTransfer = 0x02,
 		};
 		#endregion
 	}
