@@ -130,6 +130,7 @@ namespace IPADLib
 				// The SafeFileHandle is created with ownsHandle false, so closing the stream
 				// leaves the raw handle open. Disconnect remains responsible for closing it.
 				m_oFile = new FileStream(new SafeFileHandle (m_hHandle,false),FileAccess.ReadWrite, oCaps.InputReportByteLength, true);
+				ThreadStarted.Set();
 
 				using (m_oFile)
 				{
@@ -258,6 +259,9 @@ namespace IPADLib
 						// application exits.
 						ReadThread.IsBackground = true;
 						ReadThread.Start();
+						// Connect returns once the read thread has its stream, so a Dispose that follows
+						// at once finds the thread to stop.
+						ThreadStarted.WaitOne();
 
 						// DevicePath is set only after setup has fully succeeded, so an empty
 						// DevicePath means the connection never completed.
