@@ -229,7 +229,6 @@ namespace IPADLib
 				{
 					Console.WriteLine("IPAD stand-in: {0}", BitConverter.ToString(buffer));
 					m_command = buffer[0];
-					m_reports.Clear();
 					m_status = Run(buffer);
 				}
 			}
