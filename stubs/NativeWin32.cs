@@ -5,10 +5,11 @@
 // The device is a plain PIN pad: a device path names a text file whose lines are what the
 // customer does, one line each time the device waits for the customer:
 //   card <track1>|<track2>|<track3>   pin <digits>   key <n>   data <text>
-//   sig <hex>   icc <hex ATR>   apdu <hex response>   cancel   timeout
-// A line of another kind, or none, is a timeout. The input reports go to HIDDevice's read thread
-// through a FIFO, since Mono's FileStream takes only handles that Mono opened itself. There is no
-// encryption: the PIN block is the clear ISO 9564 format 0 block.
+//   sig <hex>   icc <hex ATR>   apdu <hex response>   cancel   timeout   unplug
+// A line of another kind, or none, is a timeout. At unplug the device goes away: the command
+// that waited fails, and so does the read pending on its handle. The input reports go to
+// HIDDevice's read thread through a FIFO, since Mono's FileStream takes only handles that Mono
+// opened itself. There is no encryption: the PIN block is the clear ISO 9564 format 0 block.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -47,6 +48,7 @@ namespace IPADLib
 			Find(hFile).Close();
 			lock (m_devices)
 				m_devices.Remove(hFile);
+			Console.WriteLine("IPAD stand-in: handle closed");
 			return 1;
 		}
 		#endregion
@@ -116,8 +118,7 @@ namespace IPADLib
 
 		protected static bool HidD_SetFeature(IntPtr hDevice, byte[] reportBuffer, int reportBufferLength)
 		{
-			Find(hDevice).Command(reportBuffer);
-			return true;
+			return Find(hDevice).Command(reportBuffer);
 		}
 		#endregion
 
@@ -161,6 +162,7 @@ namespace IPADLib
 			private IPAD.Status m_status;
 			private byte[] m_config = new byte[8];
 			private byte[] m_ksn = { 0xFF, 0xFF, 0x98, 0x76, 0x54, 0x32, 0x10, 0xE0, 0x00, 0x00 };
+			private bool m_unplugged;
 
 			private string m_amount;
 			private string m_pan;
@@ -180,7 +182,7 @@ namespace IPADLib
 				string fifo = Path.Combine(m_dir, "reports");
 				if (mkfifo(fifo, Convert.ToUInt32("600", 8)) != 0)
 					throw new IOException("mkfifo failed: " + Marshal.GetLastWin32Error());
-				m_fifo = new FileStream(fifo, FileMode.Open, FileAccess.ReadWrite);
+				m_fifo = new FileStream(fifo, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
 			}
 
 			public IntPtr Handle
@@ -189,8 +191,11 @@ namespace IPADLib
 			public void Close()
 			{
 				// One more report ends the read still pending on the FIFO, whose result nobody reads.
-				m_fifo.Write(new byte[ReportLength], 0, ReportLength);
-				m_fifo.Flush();
+				if (!m_unplugged)
+				{
+					m_fifo.Write(new byte[ReportLength], 0, ReportLength);
+					m_fifo.Flush();
+				}
 				m_fifo.Close();
 				m_customer.Close();
 				Directory.Delete(m_dir, true);
@@ -223,13 +228,14 @@ namespace IPADLib
 				}
 			}
 
-			public void Command(byte[] buffer)
+			public bool Command(byte[] buffer)
 			{
 				lock (this)
 				{
 					Console.WriteLine("IPAD stand-in: {0}", BitConverter.ToString(buffer));
 					m_command = buffer[0];
 					m_status = Run(buffer);
+					return !m_unplugged;
 				}
 			}
 
@@ -380,11 +386,27 @@ namespace IPADLib
 			private string Customer(string kind, out IPAD.Status status)
 			{
 				string line = m_customer.ReadLine() ?? "timeout";
+				if (line == "unplug")
+					Unplug();
 				status = line == "cancel" ? IPAD.Status.UserCancel : IPAD.Status.Timeout;
 				if (!line.StartsWith(kind + " "))
 					return null;
 				status = IPAD.Status.OK;
 				return line.Substring(kind.Length + 1);
+			}
+
+			/// <summary>
+			/// The device goes away: its handle closes under the read pending on it, one more
+			/// report through a writer of its own ends that read, and the next read fails.
+			/// </summary>
+			private void Unplug()
+			{
+				using (FileStream writer = new FileStream(Path.Combine(m_dir, "reports"), FileMode.Open, FileAccess.ReadWrite))
+				{
+					m_fifo.Close();
+					writer.Write(new byte[ReportLength], 0, ReportLength);
+				}
+				m_unplugged = true;
 			}
 
 			/// <summary>
