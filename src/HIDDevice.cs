@@ -67,8 +67,11 @@ namespace IPADLib
 						ThreadTerminating.Set();
 						// The terminate event is set before the abort so that a thread blocked in
 						// WaitAny can leave its loop on its own. The abort covers the case where
-						// it is busy elsewhere, for example inside a report handler.
-						ReadThread.Abort();
+						// it is busy elsewhere, for example inside a report handler. The read
+						// thread itself, disposing on a removed device, is not aborted, so that it
+						// goes on to close the handle.
+						if (Thread.CurrentThread != ReadThread)
+							ReadThread.Abort();
 						m_oFile.Close();
 						m_oFile = null;
 					}

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using IPADLib;
 using Xunit;
 
@@ -34,6 +35,19 @@ namespace IPADLib.Tests
 				// The handle is released: a command after Close fails.
 				pad.IPAD.Close();
 				Assert.Throws<IPADException>(() => pad.IPAD.GetStatus());
+			}
+		}
+
+		[Fact]
+		public void UnpluggingTheDeviceReleasesItsHandle()
+		{
+			using (Pad pad = new Pad("unplug"))
+			{
+				Assert.Throws<IPADException>(() => pad.IPAD.RequestCard(30, IPAD.CardMsg.SwipeCard, IPAD.Buzzer.OneShortBuzz));
+				// The read thread finds the device gone and disposes the IPAD itself.
+				for (int wait = 0; wait < 50 && !pad.Log.Contains("IPAD stand-in: handle closed"); wait++)
+					Thread.Sleep(100);
+				Assert.Contains("IPAD stand-in: handle closed", pad.Log);
 			}
 		}
 
