@@ -401,7 +401,7 @@ namespace IPADLib
 			/// </summary>
 			private void Unplug()
 			{
-				using (FileStream writer = new FileStream(Path.Combine(m_dir, "reports"), FileMode.Open, FileAccess.ReadWrite))
+				using (FileStream writer = new FileStream(m_fifo.Name, FileMode.Open, FileAccess.ReadWrite))
 				{
 					m_fifo.Close();
 					writer.Write(new byte[ReportLength], 0, ReportLength);
