@@ -50,13 +50,11 @@ namespace IPADLib
 			{
 				base.Connect(path);
 			}
-			catch (Exception e)
+			catch (Exception)
 			{
 				// Every failure to connect is reported as this one message, and the underlying
 				// IPADException detail is not passed on.
-				Exception ipadexception = new Exception("Could not find IPAD.");
-				throw ipadexception;
-
+				throw new Exception("Could not find IPAD.");
 			}
 		}
 
@@ -462,17 +460,15 @@ namespace IPADLib
 		/// <returns>True if command executed successfully</returns>
 		public bool RequestPowerUpICC(byte waitTime)
 		{
-			bool ret = false;
 			// The buffer is zero-padded to 19 bytes. Byte 2 selects the action, where 1 means
 			// power up slot 1.
 			byte[] buf = new byte[19];
 			buf[0] = (byte)frep.requestPowerUpDownicc;		// command
 			buf[1] = waitTime;
-			buf[2] = (byte)0x01;				// 01 - power up slot1, 02 - power down slot1
+			buf[2] = 0x01;				// 01 - power up slot1, 02 - power down slot1
 			// This returns false on a device-reported failure instead of throwing. A failure to
 			// send still throws.
-			ret = SendCommandWithReturn(buf);
-			return ret;
+			return SendCommandWithReturn(buf);
 		}
 
 		/// <summary>
@@ -481,13 +477,11 @@ namespace IPADLib
 		/// <returns></returns>
 		public bool RequestPowerDownICC()
 		{
-			bool ret = false;
 			byte[] buf = new byte[19];
 			buf[0] = (byte)frep.requestPowerUpDownicc;		// command
 			// Byte 1 (the wait time) stays 0, and byte 2 set to 2 means power down slot 1.
-			buf[2] = (byte)0x02;				// 01 - power up slot1, 02 - power down slot1
-			ret = SendCommandWithReturn(buf);
-			return ret;
+			buf[2] = 0x02;				// 01 - power up slot1, 02 - power down slot1
+			return SendCommandWithReturn(buf);
 		}
 
 		/// <summary>
@@ -579,7 +573,7 @@ namespace IPADLib
 			byte[] buf = new byte[25];
 			ASCIIEncoding encoding = new ASCIIEncoding();
 			buf[0] = (byte)frep.sendtrandata;
-			buf[1] = (byte)1;			// 1 = PAN value
+			buf[1] = 1;			// 1 = PAN value
 			buf[2]=(byte)AcctNum.Length;
 
 			// The PAN length goes in byte 2 and the ASCII digits start at byte 3, so more than 22
@@ -610,14 +604,14 @@ namespace IPADLib
 			byte[] buf = new byte[25];
 			ASCIIEncoding encoding = new ASCIIEncoding();
 			buf[0] = (byte)frep.sendtrandata;
-			buf[1] = (byte)0;			//0 = TransAmount
+			buf[1] = 0;			//0 = TransAmount
 			
 			
 			buf[2] = (byte)amount.Length;
 
 			// The Credit and Debit amount types are sent as fixed codes 0x67 and 0x68, and every
 			// other type is sent as its own enum value.
-			if ((byte)amountType == (byte)AmountType.Credit)
+			if (amountType == AmountType.Credit)
 				buf[3] = 0x67;
 			else if (amountType == AmountType.Debit)
 				buf[3] = 0x68;
