@@ -139,7 +139,6 @@ namespace IPADLib
 					}
 				case 35: // Msg Data
 					{
-						byte CancelRsn = data[1];
 						// This uses the card set by an earlier report of type 34, so a report of
 						// type 35 arriving without one would dereference null.
 						if (card.ParseData(data) == false)
@@ -148,9 +147,7 @@ namespace IPADLib
 						{
 							CardRequestCompleteEventArgs args = new CardRequestCompleteEventArgs(card);
 							CardRequestCompleteEvent(this, args);
-						}						
-						else
-							break;
+						}
 						break;
 					}
 				case 36: // PIN Request Complete
@@ -313,11 +310,7 @@ namespace IPADLib
 					break;
 
 				case 176:
-					{
-						byte Usage = data[1];
-						byte Source = data[2];
-						break;
-					}
+					break;
 			}
 		}
 
