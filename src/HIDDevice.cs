@@ -248,8 +248,7 @@ namespace IPADLib
 						vcf = new HidP_Value_Caps[oCaps.NumberFeatureValueCaps];
 						// The value 2 selects the feature report type. The array is sized from the
 						// count that HidP_GetCaps has just reported.
-						ushort uslen;
-						uslen = oCaps.NumberFeatureValueCaps;
+						ushort uslen = oCaps.NumberFeatureValueCaps;
 						HidP_GetValueCaps(2, vcf, ref uslen, pp);
 
 						//set up the asynchronous read thread
