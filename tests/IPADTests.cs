@@ -9,10 +9,10 @@ using Xunit;
 namespace IPADLib.Tests
 {
 	/// <summary>
-	/// One test for each job of the library, through IPAD connected to the stand-in, then the
-	/// error paths the jobs rest on.
+	/// One test for each task of the library, through IPAD connected to the stand-in, then the
+	/// error paths the tasks rest on.
 	/// </summary>
-	public class JobTests
+	public class IPADTests
 	{
 		const string Track1 = "%B4111111111111111^DOE/JOHN                  ^3012101000000000000000000000000?";
 		const string Track2 = ";4111111111111111=30121010000000000000?";
